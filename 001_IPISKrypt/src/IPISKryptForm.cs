@@ -5,9 +5,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Xml;
 using System.Text.RegularExpressions;
-using Cydelia.Kryptografi.Distribusjon.Felles;
-using Cydelia.Kryptografi.Distribusjon.Mottak;
-using Cydelia.Kryptografi.Distribusjon.Sende;
 
 namespace IPISKrypt
 {
@@ -723,11 +720,8 @@ namespace IPISKrypt
             {
                 this.Cursor = Cursors.WaitCursor;
 
-                // The paths are taken from the dialogs' FileName, not from the text boxes. The
-                // text boxes are read-only and are only filled by those dialogs, so the two stay
-                // in step.
-                string srcFile = iplosFilFinder.FileName;
-                string dstFile = kryptertLagreSted.FileName;
+                string srcFile = this.txtInn.Text;
+                string dstFile = this.FilNavn;
 
                 IplosEncryptionUtilParamVO vo = new IplosEncryptionUtilParamVO();
                 vo.DstFilePath = dstFile;

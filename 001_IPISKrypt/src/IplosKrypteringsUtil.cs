@@ -24,9 +24,60 @@ namespace IPISKrypt {
         /// <param name="avsenderEpost">Avsenderens epostadresse.</param>
         /// <param name="mottaker">Mottakeren av TPFmeldingen.</param>
         public static XmlDocument KrypterFil(XmlDocument iplosFil, string iplosNokkelNavn, string iplosNokkel, string cydeliaNokkelNavn, string cydeliaNokkel, string avsenderEpost, string mottaker) {
-            string iplosFilNapperID;
+            string iplosFilNapperID = HentNapperID(iplosFil);
+
+            // Setter opp en krypteringsnøkkel og et krypteringsobjekt
+            string iplosSymmetriskNokkel = null;
+            Kryptering iplosKryptObj = LagKryptering("IPLOS", iplosNokkelNavn, iplosNokkel, out iplosSymmetriskNokkel);
+
+            // Krypterer sensitive felt i iploslogg-filen (personkopieringsfila)
+            XmlDocument iplosFilMedKryptertePersonerOgNapperID = null;
             try {
-                iplosFilNapperID = iplosFil["IPLOS"]["INNHINFO"]["iiKomnr"].InnerText
+                iplosFilMedKryptertePersonerOgNapperID = IplosKrypteringsUtil.KrypterIplosFil(iplosFil, iplosNokkelNavn, iplosKryptObj, iplosSymmetriskNokkel, avsenderEpost);
+            }
+            catch (Exception) {
+                throw new IPISKryptException("Kryptering av IplosFil feilet.");
+            }
+            finally {
+                if (iplosKryptObj != null) {
+                    iplosKryptObj.Dispose();
+                }
+            }
+#if DEBUG
+            // Kun for feilsøking - lagrer filen med kryptert data
+            using (StreamWriter iplosXmlFile = File.CreateText("C:/Dev/iplosKryptEksempel.xml")) {
+                iplosXmlFile.Write(iplosFilMedKryptertePersonerOgNapperID.OuterXml);
+            }
+#endif
+
+            // Setter opp CYDELIA-nøkkelen
+            String cydeliaSymmetriskNokkel = null;
+            Kryptering cydeliaKryptObj = LagKryptering("CYDELIA", cydeliaNokkelNavn, cydeliaNokkel, out cydeliaSymmetriskNokkel);
+
+            // Krypterer hele filen mha. CYDELIA krypteringsnøkkel
+            XmlDocument krypterteIplosData = null;
+            try {
+                krypterteIplosData = IplosKrypteringsUtil.KrypterCydeliaFil(iplosFilMedKryptertePersonerOgNapperID, cydeliaNokkelNavn, cydeliaKryptObj, cydeliaSymmetriskNokkel, iplosFilNapperID, avsenderEpost, mottaker);
+            }
+            catch (Exception) {
+                throw new IPISKryptException("Kryptering av CydeliaFil feilet.");
+            }
+            finally {
+                if (cydeliaKryptObj != null) {
+                    cydeliaKryptObj.Dispose();
+                }
+            }
+
+            return krypterteIplosData;
+        }
+
+        /// <summary>
+        /// Henter avsenderen (iiKomnr + iiBydelsnr) fra INNHINFO i IPLOS-fila.
+        /// </summary>
+        /// <param name="iplosFil">Xml-dokument som datainnholdet kommer fra.</param>
+        internal static string HentNapperID(XmlDocument iplosFil) {
+            try {
+                return iplosFil["IPLOS"]["INNHINFO"]["iiKomnr"].InnerText
                     + iplosFil["IPLOS"]["INNHINFO"]["iiBydelsnr"].InnerText;
             }
             catch (NullReferenceException e) {
@@ -61,75 +112,79 @@ namespace IPISKrypt {
                     throw e;
                 }
             }
+        }
 
-            // Setter opp en krypteringsnøkkel og et krypteringsobjekt
-            Krypteringsnøkkel iplosNokkel2 = null;
-            Kryptering iplosKryptObj = null;
-            string iplosSymmetriskNokkel = null;
+        /// <summary>
+        /// Setter opp en krypteringsnøkkel og et krypteringsobjekt, og lager en kryptert symmetrisk nøkkel.
+        /// </summary>
+        /// <param name="hvilken">Hvilken nøkkel det er ("IPLOS" eller "CYDELIA"), brukt i feilmeldingene.</param>
+        /// <param name="nokkelNavn">Navn på krypteringsnøkkelen.</param>
+        /// <param name="nokkel">Krypteringsnøkkelen.</param>
+        /// <param name="symmetriskNokkel">Den symmetriske nøkkelen, kryptert.</param>
+        internal static Kryptering LagKryptering(string hvilken, string nokkelNavn, string nokkel, out string symmetriskNokkel) {
             try {
-                iplosNokkel2 = new Krypteringsnøkkel(iplosNokkelNavn, iplosNokkel, null);
-                iplosKryptObj = new Kryptering(iplosNokkel2);
-                iplosSymmetriskNokkel = iplosKryptObj.LagSymmetriskNøkkel();
+                Kryptering kryptObj = new Kryptering(new Krypteringsnøkkel(nokkelNavn, nokkel, null));
+                symmetriskNokkel = kryptObj.LagSymmetriskNøkkel();
+                return kryptObj;
             }
             catch (FormatException) {
-                throw new IPISKryptException("IPLOS-nøkkelen er ikke på et gyldig format");
-            }
-            catch (Exception e) {
-                string user = System.Environment.UserName;
-                throw new IPISKryptException("IPLOS-nøkkelen kunne ikke brukes");
-            }
-
-            // Krypterer sensitive felt i iploslogg-filen (personkopieringsfila)
-            XmlDocument iplosFilMedKryptertePersonerOgNapperID = null;
-            try {
-                iplosFilMedKryptertePersonerOgNapperID = IplosKrypteringsUtil.KrypterIplosFil(iplosFil, iplosNokkelNavn, iplosKryptObj, iplosSymmetriskNokkel, avsenderEpost);
-            }
-            catch (Exception) {
-                throw new IPISKryptException("Kryptering av IplosFil feilet.");
-            }
-            finally {
-                if (iplosKryptObj != null) {
-                    iplosKryptObj.Dispose();
-                }
-            }
-#if DEBUG
-            // Kun for feilsøking - lagrer filen med kryptert data
-            using (StreamWriter iplosXmlFile = File.CreateText("C:/Dev/iplosKryptEksempel.xml")) {
-                iplosXmlFile.Write(iplosFilMedKryptertePersonerOgNapperID.OuterXml);
-            }
-#endif
-
-            // Setter opp CYDELIA-nøkkelen
-            Krypteringsnøkkel cydeliaNokkel2 = null;
-            Kryptering cydeliaKryptObj = null;
-            String cydeliaSymmetriskNokkel = null;
-            try {
-                cydeliaNokkel2 = new Krypteringsnøkkel(cydeliaNokkelNavn, cydeliaNokkel, null);
-                cydeliaKryptObj = new Kryptering(cydeliaNokkel2);
-                cydeliaSymmetriskNokkel = cydeliaKryptObj.LagSymmetriskNøkkel();
-            }
-            catch (FormatException) {
-                throw new IPISKryptException("CYDELIA-nøkkelen er ikke på et gyldig format");
+                throw new IPISKryptException(hvilken + "-nøkkelen er ikke på et gyldig format");
             }
             catch {
-                throw new IPISKryptException("CYDELIA-nøkkelen kunne ikke brukes");
+                throw new IPISKryptException(hvilken + "-nøkkelen kunne ikke brukes");
+            }
+        }
+
+        /// <summary>
+        /// Lager PERSON-elementet for en person i IPLOS-fila: peFnr i klartekst og CipherData med
+        /// PERSONDATA (pePeID og de andre feltene) kryptert. Er krypterer null, legges PERSONDATA inn ukryptert.
+        /// </summary>
+        /// <param name="iplosFilMedKryptertedata">Dokumentet elementet lages i.</param>
+        /// <param name="person">PERSON-elementet fra IPLOS-fila.</param>
+        /// <param name="personNr">Personens nummer i fila, brukt i feilmeldingen.</param>
+        /// <param name="krypterer">Krypteringsobjektet, eller null.</param>
+        internal static XmlElement KrypterPerson(XmlDocument iplosFilMedKryptertedata, XmlNode person, int personNr, Kryptering krypterer) {
+            // Hvis person mangler fødselsnummer (peFnr) oppgis dette som en feil.
+            if (person["peFnr"] == null) {
+                throw new IPISKryptException("Person nummer " + personNr + " i IPLOS-fila mangler fødselsnummer (peFnr).");
             }
 
-            // Krypterer hele filen mha. CYDELIA krypteringsnøkkel
-            XmlDocument krypterteIplosData = null;
-            try {
-                krypterteIplosData = IplosKrypteringsUtil.KrypterCydeliaFil(iplosFilMedKryptertePersonerOgNapperID, cydeliaNokkelNavn, cydeliaKryptObj, cydeliaSymmetriskNokkel, iplosFilNapperID, avsenderEpost, mottaker);
-            }
-            catch (Exception) {
-                throw new IPISKryptException("Kryptering av CydeliaFil feilet.");
-            }
-            finally {
-                if (cydeliaKryptObj != null) {
-                    cydeliaKryptObj.Dispose();
-                }
-            }
+            XmlNode krypteringsfelt = iplosFilMedKryptertedata.CreateElement("PERSONDATA", ns);
+            krypteringsfelt.InnerXml = person.InnerXml;
 
-            return krypterteIplosData;
+
+            XmlNode kryptertData = krypteringsfelt["peFnr"].Clone(); // Data som krypteres
+
+            krypteringsfelt.RemoveChild(krypteringsfelt["peFnr"]);
+
+            XmlElement el = iplosFilMedKryptertedata.CreateElement("pePeID", ns);
+            el.InnerText = person.Attributes["pePeID"].Value;
+            krypteringsfelt.InsertBefore(el, krypteringsfelt.FirstChild);
+
+            string tempPdata;
+            string dataStr = krypteringsfelt.OuterXml.Replace("xmlns=\"\"", "");
+            dataStr = dataStr.Replace(" xmlns=\"http://www.daldatia.no/CYDELIA\"", "");
+
+            // krypter (ikke når krypterer er null)
+            tempPdata = krypterer != null ? krypterer.Krypter(dataStr) : dataStr;
+            string pdata = tempPdata;
+
+            // opprett og fyll innhold i element for person
+            // <PERSON>
+            //  <peFnr>11111199999</peFnr>
+            //  <CipherData>some crypted data</CipherData>
+            // </PERSON>
+
+
+            el = iplosFilMedKryptertedata.CreateElement("PERSON", ns);
+
+            el.AppendChild(iplosFilMedKryptertedata.ImportNode(kryptertData, true));
+
+            kryptertData = iplosFilMedKryptertedata.CreateElement("CipherData", ns);
+            kryptertData.InnerText = pdata;
+            el.AppendChild(kryptertData);
+
+            return el;
         }
 
         /// <summary>
@@ -220,53 +275,12 @@ namespace IPISKrypt {
                 System.Xml.XmlNode person = iplosFil["IPLOS"].FirstChild; // Hent første element
                 int personNr = 0;
 
-                string pdata;
-
                 while (person != null) {
                     // Kun personer tas hånd om.
                     if (person.Name.Equals("PERSON")) {
                         personNr++;
 
-                        // Hvis person mangler fødselsnummer (peFnr) oppgis dette som en feil.
-                        if (person["peFnr"] == null) {
-                            throw new IPISKryptException("Person nummer " + personNr + " i IPLOS-fila mangler fødselsnummer (peFnr).");
-                        }
-
-                        krypteringsfelt = iplosFilMedKryptertedata.CreateElement("PERSONDATA", ns);
-                        krypteringsfelt.InnerXml = person.InnerXml;
-
-
-                        kryptertData = krypteringsfelt["peFnr"].Clone(); // Data som krypteres
-
-                        krypteringsfelt.RemoveChild(krypteringsfelt["peFnr"]);
-
-                        el = iplosFilMedKryptertedata.CreateElement("pePeID", ns);
-                        el.InnerText = person.Attributes["pePeID"].Value;
-                        krypteringsfelt.InsertBefore(el, krypteringsfelt.FirstChild);
-
-                        string tempPdata;
-                        string dataStr = krypteringsfelt.OuterXml.Replace("xmlns=\"\"", "");
-                        dataStr = dataStr.Replace(" xmlns=\"http://www.daldatia.no/CYDELIA\"", "");
-
-                        // krypter
-                        tempPdata = krypterer.Krypter(dataStr);
-                        pdata = tempPdata;
-
-                        // opprett og fyll innhold i element for person
-                        // <PERSON>
-                        //  <peFnr>11111199999</peFnr>
-                        //  <CipherData>some crypted data</CipherData>
-                        // </PERSON>
-
-
-                        el = iplosFilMedKryptertedata.CreateElement("PERSON", ns);
-
-                        el.AppendChild(iplosFilMedKryptertedata.ImportNode(kryptertData, true));
-
-                        kryptertData = iplosFilMedKryptertedata.CreateElement("CipherData", ns);
-                        kryptertData.InnerText = pdata;
-                        el.AppendChild(kryptertData);
-
+                        el = KrypterPerson(iplosFilMedKryptertedata, person, personNr, krypterer);
                         iplosFilMedKryptertedata["IPTilCYDELIA"]["IPLOS"].AppendChild(el);
 
                         innrapporteringsperiode = innrapporteringsperiode + 1;
