@@ -639,10 +639,10 @@ namespace IPISKrypt
                 return;
             }
             string filename = iplosFilFinder.FileName;
-            // The directory is stored with its trailing backslash. For example, "C:\\data\\a.xml"
-            // is stored as "C:\\data\\". If the path has no backslash, i is -1 or 0 and nothing is
+            // The directory is stored with its trailing separator. For example, "C:\\data\\a.xml"
+            // is stored as "C:\\data\\". If the path has no separator, i is -1 or 0 and nothing is
             // stored.
-            int i = filename.LastIndexOf("\\");
+            int i = filename.LastIndexOf(Path.DirectorySeparatorChar);
             if (i > 0)
             {
                 this.config.AddSetting("IplosDir", filename.Substring(0, i + 1));
@@ -663,8 +663,8 @@ namespace IPISKrypt
             kryptertLagreSted.Filter = "IPLOS-fil (*.xml)|*.xml";
             string initDir = this.config.ReadSetting("KryptDir");
             // The output dialog opens in the last output folder, falling back to the last input
-            // folder.
-            if (initDir != null)
+            // folder. ReadSetting gives "" for a setting that is not there.
+            if (initDir != "")
             {
                 kryptertLagreSted.InitialDirectory = initDir;
             }
@@ -694,9 +694,9 @@ namespace IPISKrypt
                 return;
             }
             string filename = kryptertLagreSted.FileName;
-            // Here i includes the backslash, so "i > 0" is true whenever a backslash exists,
+            // Here i includes the separator, so "i > 0" is true whenever a separator exists,
             // including at position 0. This differs slightly from the other dialog checks.
-            int i = filename.LastIndexOf("\\") + 1;
+            int i = filename.LastIndexOf(Path.DirectorySeparatorChar) + 1;
             if (i > 0)
             {
                 this.config.AddSetting("KryptDir", filename.Substring(0, i));
@@ -1012,7 +1012,7 @@ namespace IPISKrypt
 					"AVBRYT");
 			}
 			string filename = nokkelFilFinder.FileName;
-			int i = filename.LastIndexOf("\\");
+			int i = filename.LastIndexOf(Path.DirectorySeparatorChar);
 			if (i > 0)
 			{
 				this.config.AddSetting("NokkelDir", filename.Substring(0, i + 1));
