@@ -72,11 +72,13 @@ namespace Cydelia.Kryptografi.Distribusjon
             m_symm.CreateKey();
 
             // encrypt the key with the RSA public using Public Key
-            RSA objRSA = new RSA();
-            objRSA.PublicKey = new System.Text.UnicodeEncoding().GetString(Convert.FromBase64String(publicKey));
+            using (RSA objRSA = new RSA())
+            {
+                objRSA.PublicKey = new System.Text.UnicodeEncoding().GetString(Convert.FromBase64String(publicKey));
 
-            // return the encrypted key
-            return objRSA.Encrypt(m_symm.Key);
+                // return the encrypted key
+                return objRSA.Encrypt(m_symm.Key);
+            }
         } // end DistribProvider::CreateEncryptedKey
 
         public virtual string EncryptBody(string data)
@@ -96,12 +98,14 @@ namespace Cydelia.Kryptografi.Distribusjon
         {
             m_state = EncryptDecrypt.Decrypt;
             // get the RSA private key XML
-            RSA objRSA = new RSA();
-            objRSA.PrivateKey = new System.Text.UnicodeEncoding().GetString(Convert.FromBase64String(privateKey));
+            using (RSA objRSA = new RSA())
+            {
+                objRSA.PrivateKey = new System.Text.UnicodeEncoding().GetString(Convert.FromBase64String(privateKey));
 
-            // decrypt the symmetric key with the RSA private key, store
-            // it in the Rijandael class
-            m_symm.Key = objRSA.Decrypt(encryptedKeyData);
+                // decrypt the symmetric key with the RSA private key, store
+                // it in the Rijandael class
+                m_symm.Key = objRSA.Decrypt(encryptedKeyData);
+            }
         } // end DistribProvider::LoadKey
 
         public virtual string DecryptBody(
@@ -123,12 +127,14 @@ namespace Cydelia.Kryptografi.Distribusjon
             )
         {
             // create a new RSA keypair
-            RSA objRSA = new RSA();
-            objRSA.CreateKeys();
+            using (RSA objRSA = new RSA())
+            {
+                objRSA.CreateKeys();
 
-            // return the XML representation of the keys
-            publicKey = Convert.ToBase64String(new System.Text.UnicodeEncoding().GetBytes(objRSA.PublicKey));
-            privateKey = Convert.ToBase64String(new System.Text.UnicodeEncoding().GetBytes(objRSA.PrivateKey));
+                // return the XML representation of the keys
+                publicKey = Convert.ToBase64String(new System.Text.UnicodeEncoding().GetBytes(objRSA.PublicKey));
+                privateKey = Convert.ToBase64String(new System.Text.UnicodeEncoding().GetBytes(objRSA.PrivateKey));
+            }
         } // end DistribProvider::CreateKeys
 
         // IAssemblyInformation method

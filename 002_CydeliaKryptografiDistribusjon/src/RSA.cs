@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace Cydelia.Kryptografi.Distribusjon
 {
     [ComVisible(false)]
-    public class RSA
+    public class RSA : IDisposable
     {
         private string m_publicKey;
         private string m_privateKey;
@@ -80,5 +80,14 @@ namespace Cydelia.Kryptografi.Distribusjon
             get { return m_privateKey; }
             set { m_privateKey = value; }
         } // end RSA::PrivateKey
+
+        #region IDisposable Members
+
+        public void Dispose()
+        {
+            m_provider.Dispose();
+        }
+
+        #endregion
     } // end class RSA
 } // end namespace Cydelia.Kryptografi.Distribusjon
