@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security;
 using System.Text;
 
 namespace IPISKrypt {
@@ -31,21 +32,20 @@ namespace IPISKrypt {
             
             StringBuilder document = new StringBuilder();
             document.Append("<KryptertMelding");
-            // None of the parameters are escaped. nameSpace goes straight into the attribute, so a
-            // quote in it breaks the document.
-            document.Append(" xmlns=\"" + nameSpace + "\"");
+            // Every parameter is escaped, so a '<', '&' or quote in it does not break the document.
+            document.Append(" xmlns=\"" + SecurityElement.Escape(nameSpace) + "\"");
             document.Append(" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
-            document.Append("<MeldingsType>" + messageType + "</MeldingsType>");
-            document.Append("<Avsender>" + sender + "</Avsender>");
-            document.Append("<AvsenderEpost>" + senderEmailAddress + "</AvsenderEpost>");
-            document.Append("<AvsenderNavn>" + senderName + "</AvsenderNavn>");
-            document.Append("<AvsenderTlf>" + senderTlf + "</AvsenderTlf>");
-            document.Append("<Mottaker>" + recipient + "</Mottaker>");
+            document.Append("<MeldingsType>" + SecurityElement.Escape(messageType) + "</MeldingsType>");
+            document.Append("<Avsender>" + SecurityElement.Escape(sender) + "</Avsender>");
+            document.Append("<AvsenderEpost>" + SecurityElement.Escape(senderEmailAddress) + "</AvsenderEpost>");
+            document.Append("<AvsenderNavn>" + SecurityElement.Escape(senderName) + "</AvsenderNavn>");
+            document.Append("<AvsenderTlf>" + SecurityElement.Escape(senderTlf) + "</AvsenderTlf>");
+            document.Append("<Mottaker>" + SecurityElement.Escape(recipient) + "</Mottaker>");
             // The Id here is what the RetrievalMethod URI "#EncryptedBody" points to, so both
             // strings must change together.
-            document.Append("<KeyName Id=\"EncryptedBody\">" + cydeliaKeyNameStr + "</KeyName>");
-            document.Append("<KeyCipherValue>" + encryptedSymmetricalCydeliaKey + "</KeyCipherValue>");
-            document.Append("<RetrievalMethod URI=\"#EncryptedBody\">" + cydeliaKeyNameStr + "</RetrievalMethod>");
+            document.Append("<KeyName Id=\"EncryptedBody\">" + SecurityElement.Escape(cydeliaKeyNameStr) + "</KeyName>");
+            document.Append("<KeyCipherValue>" + SecurityElement.Escape(encryptedSymmetricalCydeliaKey) + "</KeyCipherValue>");
+            document.Append("<RetrievalMethod URI=\"#EncryptedBody\">" + SecurityElement.Escape(cydeliaKeyNameStr) + "</RetrievalMethod>");
             // start ends with an open CipherValue, and end closes it together with
             // KryptertMelding.
             document.Append("<CipherValue>");

@@ -116,9 +116,8 @@ namespace IPISKrypt
                 XmlNode appSettingsNode = doc.SelectSingleNode("//appSettings");
                 try
                 {
-                    // ChildNodes[0] is assumed to be the Config element, which only holds when no
-                    // declaration or comment precedes it.
-                    loaded.ChildNodes[0].RemoveChild((loaded.ChildNodes[0])[key]);
+                    // The Config element is found by name, as a declaration or comment may precede it.
+                    loaded[BASE_NAME].RemoveChild(loaded[BASE_NAME][key]);
                 }
                 catch (NullReferenceException e)
                 {

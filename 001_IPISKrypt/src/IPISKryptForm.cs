@@ -125,14 +125,20 @@ namespace IPISKrypt
         {
             try
             {
+                // Versions of the form 1.5 are compared part by part, so "1.10" is newer than "1.9".
+                Version req, cur;
+                if (Version.TryParse(required, out req) && Version.TryParse(this.CurrentVersion, out cur))
+                {
+                    return req <= cur;
+                }
                 return Convert.ToDouble(required) <= Convert.ToDouble(this.CurrentVersion);
             }
             catch
             {
                 try
                 {
-                    // Retry with dots replaced by commas for comma-decimal cultures. The
-                    // comparison is numeric, so "1.10" counts as 1.1 and is less than "1.9". Any
+                    // Retry with dots replaced by commas for comma-decimal cultures. Only a value
+                    // that is not of the form 1.5 gets here, and it is compared as a number. Any
                     // failure here returns false, which callers treat as "too old".
                     return Convert.ToDouble(required.Replace(".", ",")) <= Convert.ToDouble(this.CurrentVersion.Replace(".", ","));
                 }
@@ -598,9 +604,8 @@ namespace IPISKrypt
         //
         private void oppdaterKonfigurasjon()
         {
-            // ReadSetting is assumed to return non-null here. If the key is absent from the
-            // config, Equals would throw a NullReferenceException, which the caller reports as an
-            // unexpected error.
+            // ReadSetting gives "" for a key that is absent from the config, so on a first run the
+            // address is saved here.
             if (!this.config.ReadSetting("AvsenderMail").Equals(this.txtAvsenderMail.Text.Trim()))
             {
                 this.config.AddSetting("AvsenderMail", this.txtAvsenderMail.Text.Trim());
@@ -818,7 +823,7 @@ namespace IPISKrypt
 				// A null resolver stops the loaded document from fetching external DTDs or
 				// entities.
 				doc.XmlResolver = null;
-				doc.Load(iplosFilFinder.FileName);
+				doc.Load(this.txtInn.Text);
 				if (doc["IPLOS"].Attributes["versjon"] == null)
 				{
 					throw new IPISKryptException("Feil i IPLOS-fila:\n\n\"IPLOS\"-feltet mangler attributten \"versjon\".");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -31,26 +32,26 @@ namespace IPISKrypt {
         public IPTilCYDELIADocumentTemplate(IPTilCYDELIADocumentTemplateParamVO param) {
            
             StringBuilder sb = new StringBuilder();
-            // Sender, key and version values are appended without escaping, so a value containing
-            // '<' or '&' yields malformed XML.
+            // Sender, key and version values are escaped, so a value containing '<' or '&' still
+            // yields well-formed XML.
             sb.Append("<IPTilCYDELIA xmlns=\"http://www.daldatia.no/CYDELIA\">");
             sb.Append("<AvsenderEpost>");
-            sb.Append(param.SenderEmailAddress);
+            sb.Append(SecurityElement.Escape(param.SenderEmailAddress));
             sb.Append("</AvsenderEpost>");
             sb.Append("<AvsenderNavn>");
-            sb.Append(param.SenderName);
+            sb.Append(SecurityElement.Escape(param.SenderName));
             sb.Append("</AvsenderNavn>");
             sb.Append("<AvsenderTlf>");
-            sb.Append(param.SenderTlf);
+            sb.Append(SecurityElement.Escape(param.SenderTlf));
             sb.Append("</AvsenderTlf>");
             sb.Append("<KeyName>");
-            sb.Append(param.IplosKeyNameStr);
+            sb.Append(SecurityElement.Escape(param.IplosKeyNameStr));
             sb.Append("</KeyName>");
             sb.Append("<KeyCipherValue>");
-            sb.Append(param.EncryptedSymmetricalIplosKey);
+            sb.Append(SecurityElement.Escape(param.EncryptedSymmetricalIplosKey));
             sb.Append("</KeyCipherValue>");
             sb.Append("<IPLOS versjon=\"");
-            sb.Append(param.IplosVersion);
+            sb.Append(SecurityElement.Escape(param.IplosVersion));
             sb.Append("\">");
             
             try {

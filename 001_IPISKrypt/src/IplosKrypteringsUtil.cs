@@ -122,15 +122,20 @@ namespace IPISKrypt {
         /// <param name="nokkel">Krypteringsnøkkelen.</param>
         /// <param name="symmetriskNokkel">Den symmetriske nøkkelen, kryptert.</param>
         internal static Kryptering LagKryptering(string hvilken, string nokkelNavn, string nokkel, out string symmetriskNokkel) {
+            Kryptering kryptObj = null;
             try {
-                Kryptering kryptObj = new Kryptering(new Krypteringsnøkkel(nokkelNavn, nokkel, null));
+                kryptObj = new Kryptering(new Krypteringsnøkkel(nokkelNavn, nokkel, null));
                 symmetriskNokkel = kryptObj.LagSymmetriskNøkkel();
                 return kryptObj;
             }
             catch (FormatException) {
+                kryptObj.Dispose();
                 throw new IPISKryptException(hvilken + "-nøkkelen er ikke på et gyldig format");
             }
             catch {
+                if (kryptObj != null) {
+                    kryptObj.Dispose();
+                }
                 throw new IPISKryptException(hvilken + "-nøkkelen kunne ikke brukes");
             }
         }

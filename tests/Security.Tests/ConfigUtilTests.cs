@@ -27,5 +27,22 @@ namespace Security.Tests
                 File.Delete(fil);
             }
         }
+
+        [Fact]
+        public void RemoveSetting_FjernerNokkelOgsaEtterXmlDeklarasjon()
+        {
+            string fil = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+            try
+            {
+                File.WriteAllText(fil, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Config><AvsenderMail>iplos@kommune.no</AvsenderMail></Config>");
+                ConfigUtil config = new ConfigUtil(fil);
+                config.AddSetting("AvsenderMail", null);
+                Assert.Equal("", config.ReadSetting("AvsenderMail"));
+            }
+            finally
+            {
+                File.Delete(fil);
+            }
+        }
     }
 }

@@ -46,7 +46,7 @@ namespace Security.Tests
             vo.CydeliaKeyNameStr = "CYDELIA-1";
             vo.CydeliaKeyStr = Nokler.CydeliaOffentlig;
             vo.SenderEmailAddress = "iplos@kommune.no";
-            vo.SenderName = "Kari Nordmann";
+            vo.SenderName = "Pleie & Omsorg";
             vo.SenderTlf = "12345678";
             vo.Recipient = "CYDELIA";
             vo.IpisKryptVersion = "1.4";
@@ -77,9 +77,10 @@ namespace Security.Tests
             Assert.Equal("IPTilCYDELIA", melding["MeldingsType"].InnerText);
             Assert.Equal("030101", melding["Avsender"].InnerText);
             Assert.Equal("CYDELIA", melding["Mottaker"].InnerText);
+            Assert.Equal("Pleie & Omsorg", melding["AvsenderNavn"].InnerText);
             XmlElement ipTilCydelia = lastXml(Nokler.Dekrypter(Nokler.CydeliaPrivat,
                 melding["KeyCipherValue"].InnerText, melding["CipherValue"].InnerText));
-            Assert.Equal("Kari Nordmann", ipTilCydelia["AvsenderNavn"].InnerText);
+            Assert.Equal("Pleie & Omsorg", ipTilCydelia["AvsenderNavn"].InnerText);
             Assert.Equal("3", ipTilCydelia["AntallElementer"].InnerText);
             XmlElement iplos = ipTilCydelia["IPLOS"];
             Assert.Equal("3", iplos.GetAttribute("versjon"));
