@@ -835,15 +835,15 @@ namespace IPISKrypt
 					doc, this.iplosNavn, this.iplosNokkel, this.cydeliaNavn, this.cydeliaNokkel, 
 					this.txtAvsenderMail.Text.Trim(), "CYDELIA");
 			}
-			catch (XmlException ne)
+			catch (XmlException xe)
 			{
-				int pos = ne.Message.IndexOf("start tag on line");
+				int pos = xe.Message.IndexOf("start tag on line");
 				if (pos > -1)
 				{
 					string msg = "";
 					try
 					{
-						string[] split = ne.Message.Split('\'');
+						string[] split = xe.Message.Split('\'');
 						string[] split2 = split[split.Length - 1].Split(',');
 						msg = "Feil i innholdet i IPLOS-fila:\n\nStarten på feltet " + split[1] + " på linje " + 
 							split[3] + "\nstemmer ikke med avslutningen: " + split[6] + " på linje " +
@@ -858,9 +858,9 @@ namespace IPISKrypt
 						throw new IPISKryptException(msg);
 					}
 				}
-				if (ne.Message.ToLower().IndexOf("unicode byte order mark") > -1 ||
-					ne.Message.ToLower().IndexOf("invalid character") > -1 ||
-					ne.Message.ToLower().IndexOf("root level is invalid") > -1)
+				if (xe.Message.ToLower().IndexOf("unicode byte order mark") > -1 ||
+					xe.Message.ToLower().IndexOf("invalid character") > -1 ||
+					xe.Message.ToLower().IndexOf("root level is invalid") > -1)
 				{
 					throw new IPISKryptException("IPLOS-filen er lagret med annen encoding enn innholdet skal tilsi.");
 				}

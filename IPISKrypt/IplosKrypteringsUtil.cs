@@ -206,13 +206,13 @@ namespace IPISKrypt {
         private static XmlDocument KrypterCydeliaFil(XmlDocument cydeliaFil, string nokkelNavn, Kryptering krypterer, string symNok, string avsender, string avsenderEpost, string mottaker) {
             try {
                 string ukryptertIplosData = cydeliaFil.OuterXml;
-                string message = cydeliaFil.DocumentElement.LocalName;
+                string meldingsType = cydeliaFil.DocumentElement.LocalName;
 
                 // Krypt data i fil og opprett krypteringsmelding
                 MemoryStream stream = new MemoryStream();
-                XmlTextWriter xmlDoc = new XmlTextWriter(stream, System.Text.Encoding.Unicode);
+                XmlTextWriter xmlWriter = new XmlTextWriter(stream, System.Text.Encoding.Unicode);
 
-                GenererKryptertMelding(ukryptertIplosData, message, mottaker, avsender, avsenderEpost, ns, nokkelNavn, krypterer, symNok, xmlDoc);
+                GenererKryptertMelding(ukryptertIplosData, meldingsType, mottaker, avsender, avsenderEpost, ns, nokkelNavn, krypterer, symNok, xmlWriter);
 
                 // Find position in stream
                 stream.Seek(0, SeekOrigin.Begin);
@@ -262,7 +262,7 @@ namespace IPISKrypt {
                                                                 iplosFil["IPLOS"].Attributes["versjon"], true));
 
                 XmlElement innhinfo = iplosFilMedKryptertedata.CreateElement("INNHINFO", ns);
-                int innrapporteringsperiode = 0;
+                int antallPersoner = 0;
 
                 XmlNode krypteringsfelt = iplosFil["IPLOS"]["INNHINFO"].Clone(); //Setter iplosdataene i en midlertidig node for kryptering
                 XmlNode kryptertData = innhinfo;
@@ -288,7 +288,7 @@ namespace IPISKrypt {
                         el = KrypterPerson(iplosFilMedKryptertedata, person, personNr, krypterer);
                         iplosFilMedKryptertedata["IPTilCYDELIA"]["IPLOS"].AppendChild(el);
 
-                        innrapporteringsperiode = innrapporteringsperiode + 1;
+                        antallPersoner = antallPersoner + 1;
                     }
 
                     // fortsett til neste element
@@ -296,7 +296,7 @@ namespace IPISKrypt {
                 }
 
                 el = iplosFilMedKryptertedata.CreateElement("AntallElementer");
-                el.InnerText = "" + innrapporteringsperiode;
+                el.InnerText = "" + antallPersoner;
                 iplosFilMedKryptertedata["IPTilCYDELIA"].AppendChild(el);
 
                 string temp = iplosFilMedKryptertedata.OuterXml;
