@@ -111,18 +111,14 @@ namespace IPISKrypt
         /// <param name="key">The key pointing to the setting to remove.</param>
         public void RemoveSetting(string key)
         {
+            try
             {
-                XmlDocument doc = loadConfigDocument();
-                XmlNode appSettingsNode = doc.SelectSingleNode("//appSettings");
-                try
-                {
-                    // The Config element is found by name, as a declaration or comment may precede it.
-                    loaded[BASE_NAME].RemoveChild(loaded[BASE_NAME][key]);
-                }
-                catch (NullReferenceException e)
-                {
-                    throw new Exception(String.Format("The key {0} does not exist.", key), e);
-                }
+                // The Config element is found by name, as a declaration or comment may precede it.
+                loaded[BASE_NAME].RemoveChild(loaded[BASE_NAME][key]);
+            }
+            catch (NullReferenceException e)
+            {
+                throw new Exception(String.Format("The key {0} does not exist.", key), e);
             }
         }
 

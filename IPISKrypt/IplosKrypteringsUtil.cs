@@ -166,13 +166,11 @@ namespace IPISKrypt {
             el.InnerText = person.Attributes["pePeID"].Value;
             krypteringsfelt.InsertBefore(el, krypteringsfelt.FirstChild);
 
-            string tempPdata;
             string dataStr = krypteringsfelt.OuterXml.Replace("xmlns=\"\"", "");
-            dataStr = dataStr.Replace(" xmlns=\"http://www.daldatia.no/CYDELIA\"", "");
+            dataStr = dataStr.Replace(" xmlns=\"" + ns + "\"", "");
 
             // krypter (ikke når krypterer er null)
-            tempPdata = krypterer != null ? krypterer.Krypter(dataStr) : dataStr;
-            string pdata = tempPdata;
+            string pdata = krypterer != null ? krypterer.Krypter(dataStr) : dataStr;
 
             // opprett og fyll innhold i element for person
             // <PERSON>
@@ -236,8 +234,6 @@ namespace IPISKrypt {
 
         private static XmlDocument KrypterIplosFil(XmlDocument iplosFil, string nøkkelNavn, Kryptering krypterer, string symNok, string avsenderEpost) {
             try {
-                XmlDocument kryptertIplosXml = (XmlDocument)iplosFil.Clone();
-
                 // Forbereder dokument for IplosFilen med kryptert innhold
                 XmlDocument iplosFilMedKryptertedata = new XmlDocument();
 
@@ -263,10 +259,6 @@ namespace IPISKrypt {
 
                 XmlElement innhinfo = iplosFilMedKryptertedata.CreateElement("INNHINFO", ns);
                 int antallPersoner = 0;
-
-                XmlNode krypteringsfelt = iplosFil["IPLOS"]["INNHINFO"].Clone(); //Setter iplosdataene i en midlertidig node for kryptering
-                XmlNode kryptertData = innhinfo;
-                XmlNode element = innhinfo;
 
                 // Kopier INNHINFO fra iplosfilen uten å kryptere den
                 innhinfo.InnerXml = iplosFil["IPLOS"]["INNHINFO"].InnerXml;
