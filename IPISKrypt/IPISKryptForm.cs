@@ -940,7 +940,7 @@ namespace IPISKrypt
 
 		private void krypterBtn_Click(object sender, EventArgs e)
 		{
-            // Skru på logging
+            // Skru på kryptering av begge lag
             DebugManager.EncryptIplosData = true;
             DebugManager.EncryptCydeliaData = true;
 			try
@@ -1079,7 +1079,7 @@ namespace IPISKrypt
                 if (!this.versionOK(this.reqVersion))
                 {
                     Application.Exit();
-                    // The second argument appears to set ExitApplication. btnSok3_Click checks
+                    // The second argument sets ExitApplication. btnSok3_Click checks
                     // that flag, but settNyeNokler is only called from krypterBtn_Click, which
                     // shows the message and does not check it. Application.Exit above has already
                     // been requested.

@@ -158,7 +158,7 @@ namespace IPISKrypt {
             krypteringsfelt.InnerXml = person.InnerXml;
 
 
-            XmlNode kryptertData = krypteringsfelt["peFnr"].Clone(); // Data som krypteres
+            XmlNode kryptertData = krypteringsfelt["peFnr"].Clone(); // peFnr, som står i klartekst
 
             krypteringsfelt.RemoveChild(krypteringsfelt["peFnr"]);
 
